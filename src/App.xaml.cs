@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LGSimpleEditorUtils
+{
+    public partial class App : Application
+    {
+    }
+}
