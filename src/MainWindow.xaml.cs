@@ -94,7 +94,7 @@ namespace LGSimpleEditorUtils
         private void doInitCommand()
         {
             string msg = "";
-            using (NpgsqlConnection conn = new NpgsqlConnection("Host=localhost;Username=postgres;Password=YOUR_DB_PASSWORD;Database=simpleeditor;"))
+            using (NpgsqlConnection conn = new NpgsqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["simpleeditor"].ConnectionString))
             {
                 try
                 {
@@ -216,8 +216,10 @@ namespace LGSimpleEditorUtils
                 // has nothing left to read.
                 if (loggingFile != null)
                 {
+                    // Standard output is read alongside, so a full pipe cannot block the child.
+                    var output = process.StandardOutput.ReadToEndAsync();
                     File.AppendAllText(loggingFile, process.StandardError.ReadToEnd(), Encoding.UTF8);
-                    File.AppendAllText(loggingFile, process.StandardOutput.ReadToEnd(), Encoding.UTF8);
+                    File.AppendAllText(loggingFile, output.Result, Encoding.UTF8);
                 }
                 // This waits at most 500 ms and does not stop the process if it is still running.
                 process.WaitForExit(500);

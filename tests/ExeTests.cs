@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
+using System.Xml.Linq;
 using Xunit;
 
 namespace LGSimpleEditorUtils.Tests
@@ -51,6 +52,24 @@ namespace LGSimpleEditorUtils.Tests
                     Assert.Contains(resources, r => r.EndsWith(dll));
                 }
             }
+        }
+
+        [Fact]
+        public void TakesDbCredentialsFromItsConfig()
+        {
+            using (PEReader pe = OpenExe())
+            {
+                MetadataReader md = pe.GetMetadataReader();
+                var strings = new System.Collections.Generic.List<String>();
+                for (UserStringHandle h = MetadataTokens.UserStringHandle(1); !h.IsNil; h = md.GetNextHandle(h))
+                {
+                    strings.Add(md.GetUserString(h));
+                }
+                Assert.Contains("simpleeditor", strings);
+                Assert.DoesNotContain(strings, s => s.Contains("Password="));
+            }
+            XElement conn = XDocument.Load(Path.Combine(ExeDir, "LGSimpleEditorUtils.exe.config")).Descendants("add").Single(e => (String)e.Attribute("name") == "simpleeditor");
+            Assert.Contains("Password=", (String)conn.Attribute("connectionString"));
         }
     }
 }
