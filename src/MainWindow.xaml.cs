@@ -62,24 +62,24 @@ namespace LGSimpleEditorUtils
             // The display name holds the simple name before its first comma, so "Npgsql,
             // Culture=neutral" becomes "Npgsql.dll", which is then matched against the embedded
             // resource names.
-            String str = args.Name.Substring(0, args.Name.IndexOf(',')) + ".dll";
+            String dllName = args.Name.Substring(0, args.Name.IndexOf(',')) + ".dll";
             // Matching on the suffix ignores the namespace and folder prefix of the resource name.
             // If several resources share the suffix, the first one is loaded.
-            IEnumerable<String> enumerable = Enumerable.Where<String>(executingAssembly.GetManifestResourceNames(), (Func<String, bool>)(s => s.EndsWith(str)));
-            if (Enumerable.Count<String>(enumerable) > 0)
+            IEnumerable<String> matches = executingAssembly.GetManifestResourceNames().Where(s => s.EndsWith(dllName));
+            if (matches.Count() > 0)
             {
-                String name = Enumerable.First<String>(enumerable);
-                using (Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(name))
+                String resourceName = matches.First();
+                using (Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(resourceName))
                 {
                     if (manifestResourceStream == null)
-                        return (Assembly)null;
+                        return null;
                     byte[] rawAssembly = new byte[manifestResourceStream.Length];
                     manifestResourceStream.Read(rawAssembly, 0, rawAssembly.Length);
                     return Assembly.Load(rawAssembly);
                 }
             }
             else
-                return (Assembly)null;
+                return null;
         }
 
         private void Init_PasswordBtn_Click(object sender, RoutedEventArgs e)
